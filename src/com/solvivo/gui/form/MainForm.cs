@@ -218,10 +218,7 @@ namespace com.solvivo.gui.form
                         break;
                     case STATUS_SKIP:
                         dataGridView.Rows.RemoveAt(dataGridView.Rows.Count - 1);
-                        // This branch looks up the "Skiped" resource key, while the cross-thread
-                        // branch looks up "Skipped". The two paths can therefore show different
-                        // text for the same status.
-                        object[] row3 = new object[] { resources.GetString("Skiped") + " " + file, DateTime.Now };
+                        object[] row3 = new object[] { resources.GetString("Skipped") + " " + file, DateTime.Now };
                         dataGridView.Rows.Add(row3);
                         dataGridView.Rows[dataGridView.Rows.Count - 1].Cells[1].Style.BackColor = Color.OrangeRed;
                         break;

@@ -1,0 +1,10 @@
+namespace com.solvivo.gui.form
+{
+    public enum SignaturePreviewResult
+    {
+        None,
+        Sign,
+        SkipDocument,
+        CancelBatch
+    }
+}

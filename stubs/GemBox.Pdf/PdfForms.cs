@@ -111,9 +111,10 @@ namespace GemBox.Pdf.Forms
                 width = image.PointWidth * ratio;
                 height = image.PointHeight * ratio;
             }
+            // The graphics draw into the widget's own form, whose origin is the widget's corner.
             gfx.DrawImage(image,
-                rect.X + (rect.Width - width) * appearance.IconAlignment.X,
-                rect.Y + (rect.Height - height) * (1 - appearance.IconAlignment.Y),
+                (rect.Width - width) * appearance.IconAlignment.X,
+                (rect.Height - height) * (1 - appearance.IconAlignment.Y),
                 width, height);
         }
     }

@@ -19,6 +19,30 @@ namespace DigitalSignatureClient.Tests
             Directory.CreateDirectory(Root);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
             GemBox.Pdf.ComponentInfo.SetLicense("FREE-LIMITED-KEY");
+            ImportIntoUserStore(TestPdf.NewCertificateWithKey(SignerName));
+        }
+
+        internal const string SignerName = "Mario Rossi";
+
+        /// <summary>
+        /// Puts a certificate and its key into Mono's CurrentUser My store, as a user does.
+        /// </summary>
+        private static void ImportIntoUserStore(byte[] pfx)
+        {
+            string pfxFile = Path.Combine(Root, "signer.pfx");
+            File.WriteAllBytes(pfxFile, pfx);
+            File.WriteAllBytes(Path.Combine(Root, "signer.cer"), new System.Security.Cryptography.X509Certificates.X509Certificate2(pfx, "test").RawData);
+            Run("certmgr", "-importKey -c -p test My \"" + pfxFile + "\"");
+            Run("certmgr", "-add -c My \"" + Path.Combine(Root, "signer.cer") + "\"");
+        }
+
+        private static void Run(string program, string arguments)
+        {
+            using (System.Diagnostics.Process process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+            }
         }
 
         internal static void Init() { }

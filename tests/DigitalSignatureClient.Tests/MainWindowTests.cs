@@ -14,14 +14,17 @@ namespace DigitalSignatureClient.Tests
         [Fact]
         public void MainWindowShowsTitleMenusAndEmptyQueue()
         {
-            using (MainForm form = new MainForm())
+            UiThread.Run(() =>
             {
+                using (MainForm form = new MainForm())
+                {
                 Assert.Equal("SolviVo Digital Signature Client", form.Text);
                 Assert.Equal("Documenti in coda: 0", TestEnvironment.Field<ToolStripStatusLabel>(form, "statusLabel").Text);
                 Assert.False(TestEnvironment.Field<ToolStripButton>(form, "showQueueButton").Enabled);
                 Assert.False(TestEnvironment.Field<ToolStripButton>(form, "retryQueueButton").Enabled);
                 Assert.Equal("Aiuto", TestEnvironment.Field<ToolStripMenuItem>(form, "mHelpMenuItem").Text);
-            }
+                }
+            });
         }
 
         [Fact]

@@ -4,6 +4,8 @@ using System.Reflection;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("DigitalSignatureClient.Tests.ExitLast", "DigitalSignatureClient.Tests")]
+[assembly: TestCaseOrderer("DigitalSignatureClient.Tests.ExitLast", "DigitalSignatureClient.Tests")]
 
 namespace DigitalSignatureClient.Tests
 {
@@ -62,6 +64,26 @@ namespace DigitalSignatureClient.Tests
             string folder = Path.Combine(Root, name + "-" + Guid.NewGuid().ToString("N").Substring(0, 6));
             Directory.CreateDirectory(folder);
             return folder;
+        }
+    }
+}
+
+namespace DigitalSignatureClient.Tests
+{
+    /// <summary>
+    /// File > Exit ends Windows Forms for the whole process under Mono, so the job tests run after
+    /// the other classes and the exit test last.
+    /// </summary>
+    public sealed class ExitLast : Xunit.ITestCollectionOrderer, Xunit.Sdk.ITestCaseOrderer
+    {
+        public System.Collections.Generic.IEnumerable<Xunit.Abstractions.ITestCollection> OrderTestCollections(System.Collections.Generic.IEnumerable<Xunit.Abstractions.ITestCollection> collections)
+        {
+            return System.Linq.Enumerable.OrderBy(collections, c => c.DisplayName.EndsWith(".JobTests"));
+        }
+
+        public System.Collections.Generic.IEnumerable<T> OrderTestCases<T>(System.Collections.Generic.IEnumerable<T> testCases) where T : Xunit.Abstractions.ITestCase
+        {
+            return System.Linq.Enumerable.OrderBy(testCases, t => t.TestMethod.Method.Name.Contains("Exit"));
         }
     }
 }

@@ -25,6 +25,7 @@ namespace com.solvivo.gui.form
         private readonly ResourceManager resources;
         private bool localAccept = true;
         private bool usingNavigatorTree = false;
+        private bool accepted = false;
 
         /// <summary>A list entry: the name shown and whether it lives on the token.</summary>
         private sealed class CertificateEntry
@@ -122,16 +123,47 @@ namespace com.solvivo.gui.form
             Program.signManager.UseLocalCertificate = !entry.OnToken;
             Program.signManager.SubjectCN = entry.OnToken ? entry.Name : null;
             Program.signManager.Pin = entry.OnToken ? textBoxPin.Text : string.Empty;
-            DialogResult = DialogResult.OK;
+            accepted = true;
+            if (Modal)
+            {
+                DialogResult = DialogResult.OK;
+                return;
+            }
             Hide();
-            // Dropped files go on to the destination folder once this window is gone.
-            if (usingNavigatorTree)
-                Program.mainForm.BeginInvoke(new Action(() => Program.mainForm.ShowNavigatorTree(this)));
+            ContinueToNavigatorTree();
+        }
+
+        public new DialogResult ShowDialog()
+        {
+            return ShowDialog(null);
+        }
+
+        /// <summary>
+        /// The destination folder is asked once the modal loop has ended, so its own dialog does
+        /// not run inside this one.
+        /// </summary>
+        public new DialogResult ShowDialog(IWin32Window owner)
+        {
+            accepted = false;
+            DialogResult result = base.ShowDialog(owner);
+            ContinueToNavigatorTree();
+            return result;
+        }
+
+        /// <summary>
+        /// Dropped files go on to the destination folder once a certificate is accepted.
+        /// </summary>
+        private void ContinueToNavigatorTree()
+        {
+            if (!accepted || !usingNavigatorTree) return;
+            accepted = false;
+            Program.mainForm.ShowNavigatorTree(this);
         }
 
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
-            if (e.CloseReason == CloseReason.UserClosing)
+            // A modal dialog is only hidden by closing; the modeless one must not be disposed.
+            if (e.CloseReason == CloseReason.UserClosing && !Modal)
             {
                 e.Cancel = true;
                 Hide();
@@ -175,7 +207,7 @@ namespace com.solvivo.gui.form
             this.buttonCancel.Size = new Size(85, 26);
             this.buttonCancel.Name = "buttonCancel";
             this.buttonCancel.DialogResult = DialogResult.Cancel;
-            this.buttonCancel.Click += delegate { Hide(); };
+            this.buttonCancel.Click += delegate { if (!Modal) Hide(); };
 
             this.ClientSize = new Size(500, 286);
             this.Controls.AddRange(new Control[] { certificateListBox, labelPin, textBoxPin, labelStatus, buttonAccept, buttonCancel });

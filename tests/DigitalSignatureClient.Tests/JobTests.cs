@@ -23,12 +23,23 @@ namespace DigitalSignatureClient.Tests
         /// <summary>Accepts the store certificate, and picks /Contratti as the destination.</summary>
         internal static bool UserChoices(Form form)
         {
+            return UserChoices(form, TestEnvironment.SignerName);
+        }
+
+        /// <summary>Accepts the signer's certificate, with the token's PIN where it asks for one.</summary>
+        internal static bool UserChoices(Form form, string signer)
+        {
             if (form is CertificateSelectForm)
             {
                 ListBox list = (ListBox)UiSession.FindField(form.GetType(), "certificateListBox").GetValue(form);
-                int index = list.Items.Cast<object>().ToList().FindIndex(item => item.ToString().Contains(TestEnvironment.SignerName));
+                TextBox pin = (TextBox)UiSession.FindField(form.GetType(), "textBoxPin").GetValue(form);
+                int index = list.Items.Cast<object>().ToList().FindIndex(item => item.ToString().Contains(signer));
                 if (index < 0) return false;
-                form.BeginInvoke(new Action(() => list.SelectedIndex = index));
+                form.BeginInvoke(new Action(() =>
+                {
+                    list.SelectedIndex = index;
+                    if (pin.Enabled) pin.Text = SoftHsmToken.Pin;
+                }));
                 UiSession.Click(form, "buttonAccept");
                 return true;
             }
@@ -125,13 +136,15 @@ namespace DigitalSignatureClient.Tests
                             }));
                             return true;
                         }
-                        return UserChoices(form);
+                        return UserChoices(form, SoftHsmToken.SignerName);
                     };
+                    // Search takes the token's certificates only: it signs through the smart card branch.
+                    SoftHsmToken.UseAsCustomLibrary();
                     ui.Post(() => TestEnvironment.Call(ui.Form, "searchToolStripMenuItem_Click", ui.Form, EventArgs.Empty));
                     Assert.True(ui.WaitFor(() => ui.Rows().Count == 1 && Idle(ui)), string.Join("|", ui.Messages) + string.Join("|", ui.Rows()));
                     Assert.StartsWith("Aggiornato /", ui.Rows()[0]);
-                    TestPdf.VerifySignature(File.ReadAllBytes(Path.Combine(server.Data, "Contratti", "offerta.pdf")));
-                    Assert.Contains("CN=" + TestEnvironment.SignerName, SignedMark(server, 4));
+                    Assert.Equal(SoftHsmToken.Certificate, TestPdf.VerifySignature(File.ReadAllBytes(Path.Combine(server.Data, "Contratti", "offerta.pdf"))));
+                    Assert.Contains("CN=" + SoftHsmToken.SignerName, SignedMark(server, Program.documentLogic.GetDocumentID(2, "offerta.pdf")));
                 }
             }
         }

@@ -21,7 +21,9 @@ namespace DigitalSignatureClient.Tests
             Directory.CreateDirectory(Root);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
             GemBox.Pdf.ComponentInfo.SetLicense("FREE-LIMITED-KEY");
-            ImportIntoUserStore(TestPdf.NewCertificateWithKey(SignerName));
+            // Mono's certmgr can't read every PKCS#12 file BouncyCastle writes, so a refused one is
+            // made again.
+            for (int attempt = 0; attempt < 5 && !ImportIntoUserStore(TestPdf.NewCertificateWithKey(SignerName)); attempt++) { }
         }
 
         internal const string SignerName = "Mario Rossi";
@@ -29,21 +31,23 @@ namespace DigitalSignatureClient.Tests
         /// <summary>
         /// Puts a certificate and its key into Mono's CurrentUser My store, as a user does.
         /// </summary>
-        private static void ImportIntoUserStore(byte[] pfx)
+        private static bool ImportIntoUserStore(byte[] pfx)
         {
             string pfxFile = Path.Combine(Root, "signer.pfx");
             File.WriteAllBytes(pfxFile, pfx);
             File.WriteAllBytes(Path.Combine(Root, "signer.cer"), new System.Security.Cryptography.X509Certificates.X509Certificate2(pfx, "test").RawData);
-            Run("certmgr", "-importKey -c -p test My \"" + pfxFile + "\"");
-            Run("certmgr", "-add -c My \"" + Path.Combine(Root, "signer.cer") + "\"");
+            return Run("certmgr", "-importKey -c -p test My \"" + pfxFile + "\"").Contains("1 keys(s) imported")
+                && Run("certmgr", "-add -c My \"" + Path.Combine(Root, "signer.cer") + "\"").Contains("1 certificate(s) added");
         }
 
-        private static void Run(string program, string arguments)
+        private static string Run(string program, string arguments)
         {
-            using (System.Diagnostics.Process process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true }))
+            using (System.Diagnostics.Process process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
             {
-                process.StandardOutput.ReadToEnd();
+                string output = process.StandardOutput.ReadToEnd();
+                process.StandardError.ReadToEnd();
                 process.WaitForExit();
+                return output;
             }
         }
 

@@ -122,7 +122,8 @@ namespace DigitalSignatureClient.Tests
 
         public void Dispose()
         {
-            if (UiThread.Running) UiThread.Run(() => { timer.Dispose(); Form.Dispose(); });
+            // Posted, not waited for: after File > Exit no loop is left to run it.
+            if (!Form.IsDisposed) Form.BeginInvoke(new Action(() => { timer.Dispose(); Form.Dispose(); }));
             MainForm.filePaths.Clear();
         }
     }

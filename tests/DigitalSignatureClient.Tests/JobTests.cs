@@ -64,7 +64,7 @@ namespace DigitalSignatureClient.Tests
             }
         }
 
-        private static bool Idle(UiSession ui)
+        private static bool Idle()
         {
             return !Program.signManager.isBusy() && !Application.OpenForms.OfType<BackgroundWorkerDemo.AlertForm>().Any(f => f.Visible);
         }
@@ -86,7 +86,7 @@ namespace DigitalSignatureClient.Tests
                 ui.Pilot = UserChoices;
 
                 ui.Drop(a, folder, notPdf, noHeader);
-                Assert.True(ui.WaitFor(() => MainForm.filePaths.Count == 0 && ui.Rows().Count == 3 && Idle(ui)));
+                Assert.True(ui.WaitFor(() => MainForm.filePaths.Count == 0 && ui.Rows().Count == 3 && Idle()));
                 Assert.Contains(ui.Messages, m => m.Contains("Sono consentiti solo documenti PDF"));
                 Assert.Contains(ui.Messages, m => m.Contains("does not contain a valid PDF header"));
                 Assert.Equal(new[] { "Aggiunto /Contratti/a.pdf", "Aggiunto /Contratti/b.pdf", "Errore /Contratti/fake.pdf" }, ui.Rows().OrderBy(r => r));
@@ -98,14 +98,14 @@ namespace DigitalSignatureClient.Tests
                 // document already on the server: No keeps it, Yes replaces it.
                 ui.Answer = text => text.Contains("Vuoi sovrascriverlo") ? "Yes" : "No";
                 ui.Drop(a);
-                Assert.True(ui.WaitFor(() => ui.Rows().Count == 4 && Idle(ui)));
+                Assert.True(ui.WaitFor(() => ui.Rows().Count == 4 && Idle()));
                 Assert.Equal("Aggiornato /Contratti/a.pdf", ui.Rows().Last());
                 Assert.Contains(ui.Messages, m => m.Contains("Vuoi selezionare un altro certificato"));
                 Assert.Contains(ui.Messages, m => m.Contains("Vuoi selezionare un altro percorso"));
 
                 ui.Answer = text => "No";
                 ui.Drop(a);
-                Assert.True(ui.WaitFor(() => ui.Rows().Count == 5 && Idle(ui)));
+                Assert.True(ui.WaitFor(() => ui.Rows().Count == 5 && Idle()));
                 Assert.Equal("Saltato /Contratti/a.pdf", ui.Rows().Last());
             }
         }
@@ -141,7 +141,7 @@ namespace DigitalSignatureClient.Tests
                     // Search takes the token's certificates only: it signs through the smart card branch.
                     SoftHsmToken.UseAsCustomLibrary();
                     ui.Post(() => TestEnvironment.Call(ui.Form, "searchToolStripMenuItem_Click", ui.Form, EventArgs.Empty));
-                    Assert.True(ui.WaitFor(() => ui.Rows().Count == 1 && Idle(ui)), string.Join("|", ui.Messages) + string.Join("|", ui.Rows()));
+                    Assert.True(ui.WaitFor(() => ui.Rows().Count == 1 && Idle()), string.Join("|", ui.Messages) + string.Join("|", ui.Rows()));
                     Assert.StartsWith("Aggiornato /", ui.Rows()[0]);
                     Assert.Equal(SoftHsmToken.Certificate, TestPdf.VerifySignature(File.ReadAllBytes(Path.Combine(server.Data, "Contratti", "offerta.pdf"))));
                     Assert.Contains("CN=" + SoftHsmToken.SignerName, SignedMark(server, Program.documentLogic.GetDocumentID(2, "offerta.pdf")));
@@ -160,17 +160,17 @@ namespace DigitalSignatureClient.Tests
                 string a = Path.Combine(TestEnvironment.NewFolder("queue"), "a.pdf");
                 File.Copy(TestPdf.Create(1), a);
                 ui.Drop(a);
-                Assert.True(ui.WaitFor(() => ui.Rows().Count == 1 && Idle(ui)));
+                Assert.True(ui.WaitFor(() => ui.Rows().Count == 1 && Idle()));
                 server.Dispose();
 
                 // Server down before the document: it stays queued, and Retry can't reconnect.
                 ui.Answer = text => "No";
                 ui.Drop(a);
-                Assert.True(ui.WaitFor(() => ui.Messages.Any(m => m.Contains("Unable to connect to SolviVo")) && Idle(ui)), string.Join("|", ui.Messages));
+                Assert.True(ui.WaitFor(() => ui.Messages.Any(m => m.Contains("Unable to connect to SolviVo")) && Idle()), string.Join("|", ui.Messages));
                 Assert.Single(MainForm.filePaths);
                 Assert.True(ui.WaitFor(() => TestEnvironment.Field<ToolStripButton>(ui.Form, "retryQueueButton").Enabled));
                 ui.Post(() => TestEnvironment.Call(ui.Form, "retryQueueButton_Click", ui.Form, EventArgs.Empty));
-                Assert.True(ui.WaitFor(() => ui.Messages.Any(m => m.Contains("Unable to reconnect")) && Idle(ui)), string.Join("|", ui.Messages));
+                Assert.True(ui.WaitFor(() => ui.Messages.Any(m => m.Contains("Unable to reconnect")) && Idle()), string.Join("|", ui.Messages));
                 Assert.Single(MainForm.filePaths);
 
                 ui.Pilot = form => form is QueueForm && ((ListBox)UiSession.FindField(typeof(QueueForm), "queueListBox").GetValue(form)).Items.Contains(a) && Close(form);
@@ -181,7 +181,7 @@ namespace DigitalSignatureClient.Tests
                 {
                     ui.Answer = text => "Yes";
                     ui.Post(() => TestEnvironment.Call(ui.Form, "retryQueueButton_Click", ui.Form, EventArgs.Empty));
-                    Assert.True(ui.WaitFor(() => MainForm.filePaths.Count == 0 && Idle(ui) && ui.Rows().Last().StartsWith("Aggiornato")));
+                    Assert.True(ui.WaitFor(() => MainForm.filePaths.Count == 0 && Idle() && ui.Rows().Last().StartsWith("Aggiornato")));
                 }
             }
         }
@@ -235,7 +235,7 @@ namespace DigitalSignatureClient.Tests
                 string a = Path.Combine(TestEnvironment.NewFolder("config"), "a.pdf");
                 File.Copy(TestPdf.Create(1), a);
                 ui.Drop(a);
-                Assert.True(ui.WaitFor(() => ui.Rows().Count == 1 && Idle(ui)));
+                Assert.True(ui.WaitFor(() => ui.Rows().Count == 1 && Idle()));
                 Assert.True(File.Exists(Path.Combine(second.Data, "Contratti", "a.pdf")));
                 Assert.False(File.Exists(Path.Combine(first.Data, "Contratti", "a.pdf")));
             }

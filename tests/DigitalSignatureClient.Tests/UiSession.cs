@@ -138,13 +138,12 @@ namespace DigitalSignatureClient.Tests
     internal static class UiThread
     {
         private static readonly Control marshal;
-        private static readonly Thread thread;
 
         static UiThread()
         {
             ManualResetEvent ready = new ManualResetEvent(false);
             Control created = null;
-            thread = new Thread(() =>
+            Thread thread = new Thread(() =>
             {
                 created = new Control();
                 created.CreateControl();
@@ -158,21 +157,9 @@ namespace DigitalSignatureClient.Tests
             marshal = created;
         }
 
-        internal static bool Running => thread.IsAlive;
-
         internal static void Run(Action action)
         {
             marshal.Invoke(action);
-        }
-
-        internal static T Run<T>(Func<T> function)
-        {
-            return (T)marshal.Invoke(function);
-        }
-
-        internal static bool Ended(int seconds)
-        {
-            return thread.Join(seconds * 1000);
         }
     }
 }

@@ -215,21 +215,25 @@ namespace DigitalSignatureClient.Tests
             using (RunningServer second = new RunningServer("Feature_100"))
             using (UiSession ui = new UiSession(first))
             {
+                ServerConfigurationForm config = null;
                 ui.Pilot = form =>
                 {
                     if (!(form is ServerConfigurationForm)) return UserChoices(form);
-                    form.BeginInvoke(new Action(() =>
-                    {
-                        ((TextBox)UiSession.FindField(form.GetType(), "textBoxHost").GetValue(form)).Text = "not a url";
-                        ((Button)UiSession.FindField(form.GetType(), "buttonOK").GetValue(form)).PerformClick();
-                        ((TextBox)UiSession.FindField(form.GetType(), "textBoxHost").GetValue(form)).Text = second.Url;
-                        ((Button)UiSession.FindField(form.GetType(), "buttonOK").GetValue(form)).PerformClick();
-                    }));
+                    config = (ServerConfigurationForm)form;
+                    form.BeginInvoke(new Action(() => ((TextBox)UiSession.FindField(form.GetType(), "textBoxHost").GetValue(form)).Text = "not a url"));
+                    UiSession.Click(form, "buttonOK");
                     return true;
                 };
                 ui.Post(() => TestEnvironment.Call(ui.Form, "mServerConfigurationMenuItem_Click", ui.Form, EventArgs.Empty));
-                Assert.True(ui.WaitFor(() => ValreVik.config.DSCConfigXML.Instance.Uri == second.Url && !Application.OpenForms.OfType<ServerConfigurationForm>().Any(f => f.Visible)));
-                Assert.Contains(ui.Messages, m => m.Contains("L'URL non è corretto"));
+                Assert.True(ui.WaitFor(() => ui.Messages.Any(m => m.Contains("L'URL non è corretto")) && !Application.OpenForms.Cast<Form>().Any(f => f.GetType().Name == "MessageBoxForm")));
+                // The warning answered, the window stays open with what was typed.
+                Assert.False(ui.WaitFor(() => !config.Visible, 2));
+                TextBox host = (TextBox)UiSession.FindField(config.GetType(), "textBoxHost").GetValue(config);
+                Assert.Equal("not a url", ui.Read(() => host.Text));
+                Assert.Equal(first.Url, ValreVik.config.DSCConfigXML.Instance.Uri);
+                ui.Post(() => host.Text = second.Url);
+                UiSession.Click(config, "buttonOK");
+                Assert.True(ui.WaitFor(() => ValreVik.config.DSCConfigXML.Instance.Uri == second.Url && !config.Visible));
                 Assert.Contains(second.Url, File.ReadAllText(ValreVik.config.DSCConfigXML.Instance.configFilename));
 
                 string a = Path.Combine(TestEnvironment.NewFolder("config"), "a.pdf");

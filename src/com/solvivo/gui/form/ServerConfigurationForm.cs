@@ -141,7 +141,6 @@ namespace com.solvivo.gui.form
             this.buttonOK.Size = new Size(85, 26);
             this.buttonOK.Name = "buttonOK";
             this.buttonOK.Text = "OK";
-            this.buttonOK.DialogResult = DialogResult.OK;
             this.buttonOK.Click += new EventHandler(this.buttonOK_Click);
 
             this.buttonCancel.Location = new Point(320, 110);

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Security.Cryptography.X509Certificates;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -21,8 +23,8 @@ namespace DigitalSignatureClient.Tests
             Directory.CreateDirectory(Root);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
             GemBox.Pdf.ComponentInfo.SetLicense("FREE-LIMITED-KEY");
-            // Mono's certmgr can't read every PKCS#12 file BouncyCastle writes, so a refused one is
-            // made again.
+            // Mono's certmgr can't read every PKCS#12 file BouncyCastle writes, and the store can't
+            // pair every key it imports with its certificate, so either one is made again.
             for (int attempt = 0; attempt < 5 && !ImportIntoUserStore(TestPdf.NewCertificateWithKey(SignerName)); attempt++) { }
         }
 
@@ -35,9 +37,14 @@ namespace DigitalSignatureClient.Tests
         {
             string pfxFile = Path.Combine(Root, "signer.pfx");
             File.WriteAllBytes(pfxFile, pfx);
-            File.WriteAllBytes(Path.Combine(Root, "signer.cer"), new System.Security.Cryptography.X509Certificates.X509Certificate2(pfx, "test").RawData);
-            return Run("certmgr", "-importKey -c -p test My \"" + pfxFile + "\"").Contains("1 keys(s) imported")
-                && Run("certmgr", "-add -c My \"" + Path.Combine(Root, "signer.cer") + "\"").Contains("1 certificate(s) added");
+            X509Certificate2 certificate = new X509Certificate2(pfx, "test");
+            File.WriteAllBytes(Path.Combine(Root, "signer.cer"), certificate.RawData);
+            if (!Run("certmgr", "-importKey -c -p test My \"" + pfxFile + "\"").Contains("1 keys(s) imported")
+                || !Run("certmgr", "-add -c My \"" + Path.Combine(Root, "signer.cer") + "\"").Contains("1 certificate(s) added"))
+                return false;
+            X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadOnly);
+            return store.Certificates.Find(X509FindType.FindByThumbprint, certificate.Thumbprint, false).Cast<X509Certificate2>().Any(c => c.HasPrivateKey);
         }
 
         private static string Run(string program, string arguments)

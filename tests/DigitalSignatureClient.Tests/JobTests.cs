@@ -116,11 +116,13 @@ namespace DigitalSignatureClient.Tests
             RunningServer first = new RunningServer();
             first.Dispose();
             File.Copy(TestPdf.Create(1), Path.Combine(first.Data, "Contratti", "offerta.pdf"));
+            File.Copy(TestPdf.Create(1), Path.Combine(first.Data, "Contratti", "ordine.pdf"));
             // The server reads its data folder when it starts.
             using (RunningServer server = new RunningServer(first.Url, first.Data, "Feature_100"))
             {
                 using (UiSession ui = new UiSession(server))
                 {
+                    string query = "offerta";
                     ui.Pilot = form =>
                     {
                         if (form is ExplorerForm)
@@ -129,7 +131,7 @@ namespace DigitalSignatureClient.Tests
                             ListView documents = (ListView)UiSession.FindField(form.GetType(), "documents").GetValue(form);
                             form.BeginInvoke(new Action(() =>
                             {
-                                search.Text = "offerta";
+                                search.Text = query;
                                 ((Button)UiSession.FindField(form.GetType(), "searchButton").GetValue(form)).PerformClick();
                                 documents.Items[0].Selected = true;
                                 ((Button)UiSession.FindField(form.GetType(), "okButton").GetValue(form)).PerformClick();
@@ -145,6 +147,16 @@ namespace DigitalSignatureClient.Tests
                     Assert.StartsWith("Aggiornato /", ui.Rows()[0]);
                     Assert.Equal(SoftHsmToken.Certificate, TestPdf.VerifySignature(File.ReadAllBytes(Path.Combine(server.Data, "Contratti", "offerta.pdf"))));
                     Assert.Contains("CN=" + SoftHsmToken.SignerName, SignedMark(server, Program.documentLogic.GetDocumentID(2, "offerta.pdf")));
+
+                    // With the store certificate chosen before, Yes to changing it waits for the
+                    // token's certificate before anything is signed.
+                    Program.signManager.CertificateName = com.solvivo.signature.LogicalCertificateStore.getCertificates.First(n => n.Contains(TestEnvironment.SignerName));
+                    Program.signManager.UseLocalCertificate = true;
+                    query = "ordine";
+                    ui.Answer = text => text.Contains("Vuoi selezionare un altro certificato") ? "Yes" : "OK";
+                    ui.Post(() => TestEnvironment.Call(ui.Form, "searchToolStripMenuItem_Click", ui.Form, EventArgs.Empty));
+                    Assert.True(ui.WaitFor(() => ui.Rows().Count == 2 && Idle()), string.Join("|", ui.Messages) + string.Join("|", ui.Rows()));
+                    Assert.Equal(SoftHsmToken.Certificate, TestPdf.VerifySignature(File.ReadAllBytes(Path.Combine(server.Data, "Contratti", "ordine.pdf"))));
                 }
             }
         }

@@ -24,6 +24,7 @@ namespace DigitalSignatureClient.Tests
             config.ShowSignature = true;
             config.SignatureLocation = "Torino";
             config.SignaturePage = "all pages";
+            SoftHsmToken.UseAsCustomLibrary();
             string image = Path.Combine(TestEnvironment.NewFolder("image"), "stamp.png");
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "resources", "signature-logo.png"), image);
             using (RunningServer server = new RunningServer())
@@ -50,6 +51,24 @@ namespace DigitalSignatureClient.Tests
                     Control<CheckBox>(form, "checkBoxAddImage").Checked = true;
                     Control<ComboBox>(form, "comboBoxImageType").SelectedIndex = 2;
                 }, "Please select a valid signature image.");
+
+                // With the signature hidden nothing is validated: Test reports a library that does not load.
+                string notALibrary = Path.Combine(TestEnvironment.NewFolder("pkcs11"), "not-a-library.so");
+                File.WriteAllText(notALibrary, "text");
+                int shown = ui.Messages.Count;
+                ui.Post(() =>
+                {
+                    Control<CheckBox>(form, "checkBoxShowSignature").Checked = false;
+                    Control<TextBox>(form, "textBoxPkcs11Path").Text = notALibrary;
+                    Control<Button>(form, "buttonTest").PerformClick();
+                });
+                Assert.True(ui.WaitFor(() => ui.Messages.Count > shown));
+                Assert.Contains("PKCS#11 middleware test failed.", ui.Messages.Last());
+                ui.Post(() =>
+                {
+                    Control<CheckBox>(form, "checkBoxShowSignature").Checked = true;
+                    Control<TextBox>(form, "textBoxPkcs11Path").Text = SoftHsmToken.Library;
+                });
 
                 // A picked custom image is previewed, then copied into the settings folder on save.
                 ui.Post(() =>

@@ -50,6 +50,7 @@ namespace com.solvivo
                 catch (Exception)
                 {
                     Application.Exit();
+                    return;
                 }
                 // Done before the main form exists, so any connection it opens uses these TLS
                 // settings.

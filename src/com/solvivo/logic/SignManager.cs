@@ -68,7 +68,6 @@ namespace com.solvivo.logic
                         bool errorOnSolviVo = false;
                         string filePath = filePaths.ElementAt(0);
                         string fileName = Path.GetFileName(filePath);
-                        string targetPath = targetFolderLD.Path + "/" + fileName;
                         string folderPath;
                         try {
                             // The folder path is refreshed from the server before each document,
@@ -88,6 +87,7 @@ namespace com.solvivo.logic
                             // them and leaves the remaining documents queued.
                             throw;
                         }
+                        string targetPath = targetFolderLD.Path + "/" + fileName;
                         // Signing operation in progress
                         Program.mainForm.AddFileToTable(filePath, 1);
 

@@ -32,6 +32,7 @@ namespace com.solvivo.tests
             Tutorial t2 = ReadTutorial(stream);
             Console.WriteLine(t2.ID);
             Console.WriteLine(t2.Name);
+            stream.Close();
             Console.ReadKey();
         }
 
@@ -42,6 +43,7 @@ namespace com.solvivo.tests
             Stream stream = new FileStream("E:\\ExampleNew.txt", FileMode.Open, FileAccess.Read);
 
             Tutorial t2 = ReadTutorial(stream);
+            stream.Close();
             Console.WriteLine(t2.ID);
             Console.WriteLine(t2.Name);
         }

@@ -723,11 +723,9 @@ namespace com.solvivo.gui.form
                     else if (MessageBox.Show(string.Format(resources.GetString("ChangeSelectedCertificate"), Environment.NewLine + Program.signManager.CertificateName),
                         resources.GetString("ChangeCertificate"), MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes) {
                         certificateSelectForm.EnableRemoteAccept(); // Remote certificates only when using explorer
-                        certificateSelectForm.Show(); // gets a certificate first
+                        certificateSelectForm.ShowDialog(); // gets a certificate first
                     }
 
-                    // The certificate dialog at 670 does not block, so execution reaches this
-                    // point while that dialog may still be open.
                     List<WSDocument> selectedDocsInfo = explorerForm.SelectedDocuments;
                     
                     DSCConfigXML config = DSCConfigXML.Instance;
@@ -760,11 +758,10 @@ namespace com.solvivo.gui.form
                             // matches fileNameDct, which is still used as the docsDict key.
                             string fullPath = GetTempFilePath(fileNameDct);
 
-                            FileStream fs = new FileStream(fullPath, FileMode.Create, FileAccess.ReadWrite);
-                            Program.documentLogic.GetDocumentContent(docInfo.id, fs, false);
-                            // If the download throws, the stream is not closed on this path. The
-                            // file is also not added to the queue.
-                            fs.Close();
+                            // If the download throws, the file is not added to the queue.
+                            using (FileStream fs = new FileStream(fullPath, FileMode.Create, FileAccess.ReadWrite)) {
+                                Program.documentLogic.GetDocumentContent(docInfo.id, fs, false);
+                            }
 
                             filePaths.Add(fullPath);
 

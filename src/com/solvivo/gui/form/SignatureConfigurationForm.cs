@@ -1070,8 +1070,9 @@ namespace com.solvivo.gui.form
                 }
 
                 Pkcs11ProviderInfo info = Pkcs11ProviderDetector.TestLibrary(resolvedPath);
-                // A missing token is still reported as a valid configuration. Only a thrown
-                // exception counts as a failed test.
+                // A library that does not load fails the test with its error. A missing token is
+                // still reported as a valid configuration.
+                if (!string.IsNullOrWhiteSpace(info.Error)) throw new InvalidOperationException(info.Error);
                 string tokenLine = info.HasToken ?
                     (resources.GetString("TokenAvailable") ?? "A token / smart card is currently available.")
                     : (resources.GetString("TokenNotAvailable") ?? "The middleware loads correctly, but no token / smart card is currently available.");

@@ -414,7 +414,7 @@ namespace ValreVik.config
 
         public bool IsEmptyConfiguration()
         {
-            return (ApiKey.Equals("") || Uri.Equals("")) ? true : false;
+            return ApiKey.Equals("") || Uri.Equals("");
         }
 
         /// <summary>

@@ -28,15 +28,13 @@ namespace com.solvivo.signature
             X509Certificate2 cert = null;
             X509CertificateParser certificateParser = new X509CertificateParser();
 
-            var enumerator = certStore.Certificates.GetEnumerator();
-            while (enumerator.MoveNext())
+            foreach (X509Certificate2 certificate in certStore.Certificates)
             {
-                var certificate = enumerator.Current;
                 if (certificate.HasPrivateKey)
                 {
-                    X509Certificate[] chain = { certificateParser.ReadCertificate(certificate.RawData) };
+                    X509Certificate parsedCertificate = certificateParser.ReadCertificate(certificate.RawData);
 
-                    if (certificateName.Equals(chain[0].SubjectDN.ToString()))
+                    if (certificateName.Equals(parsedCertificate.SubjectDN.ToString()))
                     {
                         cert = certificate;
                         break;
@@ -89,18 +87,15 @@ namespace com.solvivo.signature
 
                 if (certStore.Certificates != null)
                 {
-                    var enumerator = certStore.Certificates.GetEnumerator();
-                    while (enumerator.MoveNext())
+                    foreach (X509Certificate2 certificate in certStore.Certificates)
                     {
-                        var certificate = enumerator.Current;
                         if (certificate.HasPrivateKey)
                         {
                             if (DateTime.Parse(certificate.GetExpirationDateString()) >= DateTime.Now)
                             {
                                 X509CertificateParser certParser = new X509CertificateParser();
-                                X509Certificate[] chain = { certParser.ReadCertificate(certificate.RawData) };
-                                string subjectCertificate = chain[0].SubjectDN.ToString();
-                                certificates.Add(subjectCertificate);
+                                X509Certificate parsedCertificate = certParser.ReadCertificate(certificate.RawData);
+                                certificates.Add(parsedCertificate.SubjectDN.ToString());
                             }
                         }
                     }

@@ -347,7 +347,7 @@ namespace com.solvivo.signature
 						DateTimeOffset.Now
 					);
 
-					float borderWidth = Math.Max(1f, 2f);
+					float borderWidth = 2f;
 
 					using (Pen borderPen = new Pen(Color.FromArgb(120, 70, 70, 70), borderWidth))
 					{
@@ -361,13 +361,12 @@ namespace com.solvivo.signature
 					}
 				}
 
-				MemoryStream byteArrayOutputStream = new MemoryStream();
-				bmp.Save(byteArrayOutputStream, ImageFormat.Png);
-				bmp.Dispose();
+				MemoryStream pngStream = new MemoryStream();
+				bmp.Save(pngStream, ImageFormat.Png);
 
 				// The stream is rewound so readers start at the PNG header.
-				byteArrayOutputStream.Position = 0;
-				return byteArrayOutputStream;
+				pngStream.Position = 0;
+				return pngStream;
 			}
 		}
 

@@ -95,11 +95,11 @@ namespace com.solvivo.logic
                         // passed, so a connection failure above keeps it for a later run.
                         filePaths.RemoveAt(0);
 
-                        string sha1 = null;
-                        // For a local certificate the stored value is the certificate digest; for
-                        // the smart card path it is replaced by the PEM returned from signing.
+                        string signerSubject = null;
+                        // For a local certificate the stored value is the certificate's subject; for
+                        // the smart card path it is replaced by the subject returned from signing.
                         if (UseLocalCertificate) {
-                            sha1 = com.solvivo.signature.SignHelper.GetCertificateDigest(com.solvivo.signature.LogicalCertificateStore.getCertificateByName(CertificateName));
+                            signerSubject = com.solvivo.signature.SignHelper.GetCertificateSubject(com.solvivo.signature.LogicalCertificateStore.getCertificateByName(CertificateName));
                         }
 
                         Stream signature = null;
@@ -215,7 +215,7 @@ namespace com.solvivo.logic
                             }
                             else
                             {
-                                string certPEM = "";
+                                string certificateSubject = "";
                                 signature = com.solvivo.signature.SignPDF.signDocument(
                                     DSCConfigXML.Instance,
                                     DSCConfigXML.Instance.SignatureReason,
@@ -223,12 +223,12 @@ namespace com.solvivo.logic
                                     filePath,
                                     Pin,
                                     SubjectCN,
-                                    out certPEM,
+                                    out certificateSubject,
                                     signaturePosition
                                     );
-                                // The out PEM is stored as the value passed to MarkDocumentSigned
+                                // The out subject is stored as the value passed to MarkDocumentSigned
                                 // for smart card signatures.
-                                sha1 = certPEM;             
+                                signerSubject = certificateSubject;             
                             }
                         }
                         catch (Exception ex)
@@ -287,7 +287,7 @@ namespace com.solvivo.logic
                                 }
                                 // The document is marked signed only after checkin succeeded, so a
                                 // failed upload never leaves it marked.
-                                Program.documentLogic.MarkDocumentSigned(docId, sha1);
+                                Program.documentLogic.MarkDocumentSigned(docId, signerSubject);
 
                                 Program.mainForm.AddFileToTable(targetPath, 5);
 
@@ -313,7 +313,7 @@ namespace com.solvivo.logic
                                         fileStream.Position = 0;
                                         docId = Program.documentLogic.CreateDocumentSimple(targetFolderLD.ID, fileName, DSCConfigXML.Instance.Language, fileStream);
                                     }
-                                    Program.documentLogic.MarkDocumentSigned(docId, sha1);
+                                    Program.documentLogic.MarkDocumentSigned(docId, signerSubject);
                                     Program.mainForm.AddFileToTable(targetPath, 2);
                                     log.Debug("Document {} signed and added to {}", fileName, folderPath);
                                 } else {
@@ -329,7 +329,7 @@ namespace com.solvivo.logic
                                                 fileStream.Position = 0;
                                                 Program.documentLogic.Checkin(docId, fileName, fileStream);
                                             }
-                                            Program.documentLogic.MarkDocumentSigned(docId, sha1);
+                                            Program.documentLogic.MarkDocumentSigned(docId, signerSubject);
                                             Program.mainForm.AddFileToTable(targetPath, 5);
                                             log.Debug("Document {} signed and updated to {}", fileName, folderPath);
                                     } else

@@ -32,7 +32,7 @@ namespace com.solvivo.signature
             return signedCms.Encode();
         }
 
-        internal static string GetCertificateDigest(X509Certificate2 x509Certificate2)
+        internal static string GetCertificateSubject(X509Certificate2 x509Certificate2)
         {
             return x509Certificate2.Subject;
         }

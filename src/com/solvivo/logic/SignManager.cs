@@ -14,7 +14,6 @@ using BackgroundWorkerDemo;
 using System.Resources;
 using NLog;
 using System.Reflection;
-using com.solvivo.logic;
 
 
 namespace com.solvivo.logic
@@ -117,7 +116,7 @@ namespace com.solvivo.logic
 
                                 // Skipped and failed documents still advance progress, so the bar
                                 // reaches 100 even when some documents fail.
-                                worker.ReportProgress((currentStep) * 100 / totalPdfFile);
+                                worker.ReportProgress(currentStep * 100 / totalPdfFile);
                                 continue;
                             }
 
@@ -152,7 +151,7 @@ namespace com.solvivo.logic
                                             "Document:\n" + fileName + "\n\n" +
                                             "The document has been skipped and the batch will continue.");
 
-                                        worker.ReportProgress((currentStep) * 100 / totalPdfFile);
+                                        worker.ReportProgress(currentStep * 100 / totalPdfFile);
                                         continue;
                                     }
 
@@ -164,7 +163,7 @@ namespace com.solvivo.logic
                                         fileName + "\n\n" +
                                         "Reason:\n" + GetInnermostMessage(previewException));
 
-                                    worker.ReportProgress((currentStep) * 100 / totalPdfFile);
+                                    worker.ReportProgress(currentStep * 100 / totalPdfFile);
                                     continue;
                                 }
 
@@ -180,7 +179,7 @@ namespace com.solvivo.logic
                                 if (previewResult == com.solvivo.gui.form.SignaturePreviewResult.SkipDocument) {
                                     log.Info("Signature skipped by user for document {0}", fileName);
                                     Program.mainForm.AddFileToTable(targetPath, 4);
-                                    worker.ReportProgress((currentStep) * 100 / totalPdfFile);
+                                    worker.ReportProgress(currentStep * 100 / totalPdfFile);
                                     continue;
                                 }
 
@@ -189,7 +188,7 @@ namespace com.solvivo.logic
                                 if (previewResult != com.solvivo.gui.form.SignaturePreviewResult.Sign) {
                                     // Defensive fallback: never sign from the queue when the preview was not confirmed.
                                     Program.mainForm.AddFileToTable(targetPath, 4);
-                                    worker.ReportProgress((currentStep) * 100 / totalPdfFile);
+                                    worker.ReportProgress(currentStep * 100 / totalPdfFile);
                                     continue;
                                 }
 
@@ -242,7 +241,7 @@ namespace com.solvivo.logic
                                     "Document:\n" + fileName + "\n\n" +
                                     "The document has been skipped and the batch will continue.");
 
-                                worker.ReportProgress((currentStep) * 100 / totalPdfFile);
+                                worker.ReportProgress(currentStep * 100 / totalPdfFile);
                                 continue;
                             }
 
@@ -257,7 +256,7 @@ namespace com.solvivo.logic
                                 {
                                     MessageBox.Show(Program.mainForm, errorMessage, "Error signing document", MessageBoxButtons.OK, MessageBoxIcon.Error);
                                 });
-                            worker.ReportProgress((currentStep) * 100 / totalPdfFile);
+                            worker.ReportProgress(currentStep * 100 / totalPdfFile);
                             continue;
                         }
 
@@ -367,7 +366,7 @@ namespace com.solvivo.logic
                             Program.mainForm.AddFileToTable(targetPath, 3);
                         }
 
-                        worker.ReportProgress((currentStep) * 100 / totalPdfFile);
+                        worker.ReportProgress(currentStep * 100 / totalPdfFile);
                     }
             }
             } catch (Exception ex) {
@@ -488,7 +487,7 @@ namespace com.solvivo.logic
 
         private void buttonCancelWorker_Click(object sender, EventArgs e)
         {
-            if (backgroundWorker.WorkerSupportsCancellation == true)
+            if (backgroundWorker.WorkerSupportsCancellation)
             {
                 backgroundWorker.CancelAsync();
                 // Cancellation is cooperative: the current document finishes its step before the

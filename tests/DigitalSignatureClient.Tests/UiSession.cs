@@ -100,7 +100,7 @@ namespace DigitalSignatureClient.Tests
 
         internal void Drop(params string[] paths)
         {
-            Post(() => TestEnvironment.Call(Form, "Form1_DragDrop", Form,
+            Post(() => TestEnvironment.Call(Form, "MainForm_DragDrop", Form,
                 new DragEventArgs(new DataObject(DataFormats.FileDrop, paths), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy)));
         }
 

@@ -46,7 +46,6 @@ namespace com.solvivo.gui.form
         private System.Windows.Forms.DataGridView dataGridView;
         private System.Windows.Forms.ToolStripMenuItem mSearchMenuItem;
         public static Dictionary<string, LDDocument> docsDict = new Dictionary<string, LDDocument>();
-        private string @extension = string.Empty;
         private System.Resources.ResourceManager resources = null;
 
         public void Reload()
@@ -238,17 +237,17 @@ namespace com.solvivo.gui.form
             SetStatusLabel(text);
         }
 
-        private void SetStatusLabel(String sttext) {
+        private void SetStatusLabel(String statusText) {
             if (statusStrip.InvokeRequired)
             {
                 // This uses a synchronous Invoke, so a worker thread calling it blocks until the
                 // UI thread has set the label. UpdateQueueControls posts its update with
                 // BeginInvoke and does not wait.
-                statusStrip.Invoke(new Action<string>(SetStatusLabel), new object[] { sttext });
+                statusStrip.Invoke(new Action<string>(SetStatusLabel), new object[] { statusText });
             }
             else
             {
-                statusLabel.Text = sttext;
+                statusLabel.Text = statusText;
                 UpdateQueueControls();
             }
         }
@@ -345,7 +344,7 @@ namespace com.solvivo.gui.form
             Application.Exit();
         }
 
-        private void Form1_DragDrop(object sender, DragEventArgs e)
+        private void MainForm_DragDrop(object sender, DragEventArgs e)
         {
             // The non-PDF warning is shown at most once per drop, however many files are rejected.
             bool displayWarning = false;
@@ -444,7 +443,7 @@ namespace com.solvivo.gui.form
             }
         }
 
-        private void Form1_DragEnter(object sender, DragEventArgs e)
+        private void MainForm_DragEnter(object sender, DragEventArgs e)
         {
             if (e.Data.GetDataPresent(DataFormats.FileDrop))
             {
@@ -623,8 +622,8 @@ namespace com.solvivo.gui.form
             this.Margin = new System.Windows.Forms.Padding(4);
             this.MaximizeBox = false;
             this.Name = "MainForm";
-            this.DragDrop += new System.Windows.Forms.DragEventHandler(this.Form1_DragDrop);
-            this.DragEnter += new System.Windows.Forms.DragEventHandler(this.Form1_DragEnter);
+            this.DragDrop += new System.Windows.Forms.DragEventHandler(this.MainForm_DragDrop);
+            this.DragEnter += new System.Windows.Forms.DragEventHandler(this.MainForm_DragEnter);
             this.mainMenu.ResumeLayout(false);
             this.mainMenu.PerformLayout();
             this.statusStrip.ResumeLayout(false);
@@ -728,9 +727,6 @@ namespace com.solvivo.gui.form
 
                     List<WSDocument> selectedDocsInfo = explorerForm.SelectedDocuments;
                     
-                    DSCConfigXML config = DSCConfigXML.Instance;
-                    string tempFolder = config.ConfigPath;
-
                     // The map from temp file name to server document is rebuilt for each search,
                     // so any entries from an earlier search are discarded here.
                     docsDict.Clear();
@@ -749,14 +745,14 @@ namespace com.solvivo.gui.form
                             // name, for example 638000000000000000_report.pdf. The tick prefix
                             // keeps names distinct when two documents share a file name, and the
                             // same name is the key into docsDict.
-                            string fileNameDct = string.Format("{0}_{1}{2}",
+                            string tempFileName = string.Format("{0}_{1}{2}",
                                 DateTime.Now.Ticks,
                                 Path.GetFileNameWithoutExtension(fileName),
                                 Path.GetExtension(fileName));
 
                             // If GetTempFilePath shortens the name, the file on disk no longer
-                            // matches fileNameDct, which is still used as the docsDict key.
-                            string fullPath = GetTempFilePath(fileNameDct);
+                            // matches tempFileName, which is still used as the docsDict key.
+                            string fullPath = GetTempFilePath(tempFileName);
 
                             // If the download throws, the file is not added to the queue.
                             using (FileStream fs = new FileStream(fullPath, FileMode.Create, FileAccess.ReadWrite)) {
@@ -771,7 +767,7 @@ namespace com.solvivo.gui.form
                             doc.ID = docInfo.id;
                             doc.FileName = docInfo.fileName;
 
-                            docsDict.Add(fileNameDct, doc);
+                            docsDict.Add(tempFileName, doc);
                         }
                         catch (Exception ex) {
                             MessageBox.Show(
@@ -803,9 +799,9 @@ namespace com.solvivo.gui.form
             // flag stays false, so the next call queries the server again.
             if (!featureCheckPerformed) {
                 try {
-                    bool b = Program.documentLogic.isFeatureEnabled("Feature_100");
+                    bool enabled = Program.documentLogic.isFeatureEnabled("Feature_100");
                     featureCheckPerformed = true;
-                    if (b) featureEnabled = true;
+                    if (enabled) featureEnabled = true;
                 }
                 catch (Exception ex) {
                     log.Error(ex, "Error in CheckFeatureEnabled");
@@ -874,13 +870,13 @@ namespace com.solvivo.gui.form
                 string tempDir = GetTempDirPath();
                 // The length is based on the tick-prefixed name, so the cut removes the end of the
                 // original name and keeps the tick prefix.
-                string fileToDelete = Path.GetFileNameWithoutExtension(fileName);
-                FileInfo fileShort = new FileInfo(fileName);
+                string baseName = Path.GetFileNameWithoutExtension(fileName);
+                FileInfo fileInfo = new FileInfo(fileName);
 
-                string extension = fileShort.Extension;
+                string extension = fileInfo.Extension;
 
                 int shortFileLength = 248 - (tempDir.Length + 1) - extension.Length;
-                fileName = fileToDelete.Substring(0, shortFileLength) + extension;
+                fileName = baseName.Substring(0, shortFileLength) + extension;
                 temp = Path.Combine(tempDir, fileName);
             }
             return temp;

@@ -14,6 +14,7 @@ using BackgroundWorkerDemo;
 using System.Resources;
 using NLog;
 using System.Reflection;
+using com.solvivo.gui.form;
 
 
 namespace com.solvivo.logic
@@ -88,7 +89,7 @@ namespace com.solvivo.logic
                         }
                         string targetPath = targetFolderLD.Path + "/" + fileName;
                         // Signing operation in progress
-                        Program.mainForm.AddFileToTable(filePath, 1);
+                        Program.mainForm.AddFileToTable(filePath, MainForm.STATUS_ADDING);
 
                         // The file is removed from the queue only after the connectivity check
                         // passed, so a connection failure above keeps it for a later run.
@@ -108,7 +109,7 @@ namespace com.solvivo.logic
                             // header further in are rejected.
                             if (!HasValidPdfHeader(filePath)) {
                                 log.Error("Invalid PDF file {0}: PDF header (%PDF-) not found in the first 1024 bytes.", filePath);
-                                Program.mainForm.AddFileToTable(targetPath, 3);
+                                Program.mainForm.AddFileToTable(targetPath, MainForm.STATUS_ERROR);
 
                                 ShowDocumentError("Invalid PDF document",
                                     "The document cannot be signed because it does not contain a valid PDF header.\n\n" +
@@ -144,7 +145,7 @@ namespace com.solvivo.logic
                                     // InnerException chain is searched.
                                     if (FindInvalidPdfPasswordException(previewException) != null) {
                                         log.Error(previewException, "Password protected PDF cannot be opened: {0}", fileName);
-                                        Program.mainForm.AddFileToTable(targetPath, 3);
+                                        Program.mainForm.AddFileToTable(targetPath, MainForm.STATUS_ERROR);
 
                                         ShowDocumentError("Password protected PDF",
                                             "The PDF document is protected by an open password and cannot be signed.\n\n" +
@@ -156,7 +157,7 @@ namespace com.solvivo.logic
                                     }
 
                                     log.Error(previewException, "Unable to preview PDF document {0}", fileName);
-                                    Program.mainForm.AddFileToTable(targetPath, 3);
+                                    Program.mainForm.AddFileToTable(targetPath, MainForm.STATUS_ERROR);
 
                                     ShowDocumentError("Unable to open PDF document",
                                         "Unable to open PDF document:\n\n" +
@@ -168,17 +169,17 @@ namespace com.solvivo.logic
                                 }
 
                                 // CancelBatch stops the whole batch; the current file was already
-                                // removed from the queue and is marked with status 4.
+                                // removed from the queue and is marked skipped.
                                 if (previewResult == com.solvivo.gui.form.SignaturePreviewResult.CancelBatch) {
                                     log.Info("Signature batch cancelled by user while previewing document {0}", fileName);
-                                    Program.mainForm.AddFileToTable(targetPath, 4);
+                                    Program.mainForm.AddFileToTable(targetPath, MainForm.STATUS_SKIP);
                                     e.Cancel = true;
                                     break;
                                 }
 
                                 if (previewResult == com.solvivo.gui.form.SignaturePreviewResult.SkipDocument) {
                                     log.Info("Signature skipped by user for document {0}", fileName);
-                                    Program.mainForm.AddFileToTable(targetPath, 4);
+                                    Program.mainForm.AddFileToTable(targetPath, MainForm.STATUS_SKIP);
                                     worker.ReportProgress(currentStep * 100 / totalPdfFile);
                                     continue;
                                 }
@@ -187,7 +188,7 @@ namespace com.solvivo.logic
                                 // nothing, skips signing.
                                 if (previewResult != com.solvivo.gui.form.SignaturePreviewResult.Sign) {
                                     // Defensive fallback: never sign from the queue when the preview was not confirmed.
-                                    Program.mainForm.AddFileToTable(targetPath, 4);
+                                    Program.mainForm.AddFileToTable(targetPath, MainForm.STATUS_SKIP);
                                     worker.ReportProgress(currentStep * 100 / totalPdfFile);
                                     continue;
                                 }
@@ -234,7 +235,7 @@ namespace com.solvivo.logic
                         {
                             if (FindInvalidPdfPasswordException(ex) != null) {
                                 log.Error(ex, "Password protected PDF cannot be signed: {0}", fileName);
-                                Program.mainForm.AddFileToTable(targetPath, 3);
+                                Program.mainForm.AddFileToTable(targetPath, MainForm.STATUS_ERROR);
 
                                 ShowDocumentError("Password protected PDF",
                                     "The PDF document is protected by an open password and cannot be signed.\n\n" +
@@ -248,7 +249,7 @@ namespace com.solvivo.logic
                             // folderPath is definitely assigned here because the earlier catch
                             // either breaks or rethrows.
                             log.Error(ex, "Error signing document from {} to {}", fileName, folderPath);
-                            Program.mainForm.AddFileToTable(targetPath, 3);
+                            Program.mainForm.AddFileToTable(targetPath, MainForm.STATUS_ERROR);
                             string errorMessage = "Error signing document:\n" +
                                 fileName + "\n\n" +
                                 "Exception details:\n" + ex.ToString();
@@ -288,7 +289,7 @@ namespace com.solvivo.logic
                                 // failed upload never leaves it marked.
                                 Program.documentLogic.MarkDocumentSigned(docId, signerSubject);
 
-                                Program.mainForm.AddFileToTable(targetPath, 5);
+                                Program.mainForm.AddFileToTable(targetPath, MainForm.STATUS_UPDATED);
 
                                 log.Debug("Document: {}, ID: {} signed and updated", doc.FileName, doc.ID);
 
@@ -313,7 +314,7 @@ namespace com.solvivo.logic
                                         docId = Program.documentLogic.CreateDocumentSimple(targetFolderLD.ID, fileName, DSCConfigXML.Instance.Language, fileStream);
                                     }
                                     Program.documentLogic.MarkDocumentSigned(docId, signerSubject);
-                                    Program.mainForm.AddFileToTable(targetPath, 2);
+                                    Program.mainForm.AddFileToTable(targetPath, MainForm.STATUS_ADDED);
                                     log.Debug("Document {} signed and added to {}", fileName, folderPath);
                                 } else {
                                     // This MessageBox is shown from the worker thread without an
@@ -329,11 +330,11 @@ namespace com.solvivo.logic
                                                 Program.documentLogic.Checkin(docId, fileName, fileStream);
                                             }
                                             Program.documentLogic.MarkDocumentSigned(docId, signerSubject);
-                                            Program.mainForm.AddFileToTable(targetPath, 5);
+                                            Program.mainForm.AddFileToTable(targetPath, MainForm.STATUS_UPDATED);
                                             log.Debug("Document {} signed and updated to {}", fileName, folderPath);
                                     } else
                                     {
-                                        Program.mainForm.AddFileToTable(targetPath, 4);
+                                        Program.mainForm.AddFileToTable(targetPath, MainForm.STATUS_SKIP);
                                     }
                                 }
                                 TryDeleteFile(defaultPath + "\\DORTANORTempFile");
@@ -350,7 +351,7 @@ namespace com.solvivo.logic
                             // A network failure stops the whole batch; other upload errors only
                             // mark this document and continue.
                             if (webEx != null) {
-                                Program.mainForm.AddFileToTable(targetPath, 3);
+                                Program.mainForm.AddFileToTable(targetPath, MainForm.STATUS_ERROR);
                                 ShowSolviVoConnectionError(fileName, webEx, true);
                                 e.Cancel = true;
                                 break;
@@ -363,7 +364,7 @@ namespace com.solvivo.logic
                         }
 
                         if (errorOnSolviVo) {
-                            Program.mainForm.AddFileToTable(targetPath, 3);
+                            Program.mainForm.AddFileToTable(targetPath, MainForm.STATUS_ERROR);
                         }
 
                         worker.ReportProgress(currentStep * 100 / totalPdfFile);

@@ -1,6 +1,5 @@
 using com.solvivo.gui.form;
 using com.solvivo.logic;
-using LDOFFICE = LDOfficeCore;
 using NLog;
 using System;
 using System.Net;
@@ -17,7 +16,7 @@ namespace com.solvivo
 
         public static SignManager signManager = new SignManager();
 
-        public static LDOFFICE.logic.DocumentLogic documentLogic;
+        public static DocumentLogic documentLogic;
 
         /// <summary>
         /// Touching the singleton creates or reads config.xml, including any error message box,

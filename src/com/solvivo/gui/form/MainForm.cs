@@ -88,8 +88,7 @@ namespace com.solvivo.gui.form
             dateColumn.Width = 120;
             dateColumn.ValueType = typeof(System.DateTime);
 
-            System.Windows.Forms.DataGridViewTextBoxColumn[] col = new System.Windows.Forms.DataGridViewTextBoxColumn[] { fileColumn, dateColumn };
-            dataGridView.Columns.AddRange(col);
+            dataGridView.Columns.AddRange(new System.Windows.Forms.DataGridViewTextBoxColumn[] { fileColumn, dateColumn });
 
             ApplyLocalization();
             certificateSelectForm = new CertificateSelectForm();
@@ -128,10 +127,10 @@ namespace com.solvivo.gui.form
                 switch (status)
                 {
                     case STATUS_ADDING:
-                        var row = new object[] { resources.GetString("Adding") + " " + file, DateTime.Now };
+                        var addingRow = new object[] { resources.GetString("Adding") + " " + file, DateTime.Now };
                         dataGridView.BeginInvoke(new Action(() =>
                         {
-                            dataGridView.Rows.Add(row);
+                            dataGridView.Rows.Add(addingRow);
                         }));
                         break;
                     case STATUS_ADDED:
@@ -140,10 +139,10 @@ namespace com.solvivo.gui.form
                         // runs them in the order they were posted, so the colour step below always
                         // colours the row that the add step just appended.
                         dataGridView.BeginInvoke(new Action(() => dataGridView.Rows.RemoveAt(dataGridView.Rows.Count - 1)));
-                        var row1 = new object[] { resources.GetString("Added") + " " + file, DateTime.Now };
+                        var addedRow = new object[] { resources.GetString("Added") + " " + file, DateTime.Now };
                         dataGridView.BeginInvoke(new Action(() =>
                         {
-                            dataGridView.Rows.Add(row1);
+                            dataGridView.Rows.Add(addedRow);
                         }));
                         dataGridView.BeginInvoke(new Action(() =>
                         {
@@ -153,10 +152,10 @@ namespace com.solvivo.gui.form
 
                     case STATUS_ERROR:
                         dataGridView.BeginInvoke(new Action(() => dataGridView.Rows.RemoveAt(dataGridView.Rows.Count - 1)));
-                        var row2 = new object[] { resources.GetString("Error") + " " + file, DateTime.Now };
+                        var errorRow = new object[] { resources.GetString("Error") + " " + file, DateTime.Now };
                         dataGridView.BeginInvoke(new Action(() =>
                         {
-                            dataGridView.Rows.Add(row2);
+                            dataGridView.Rows.Add(errorRow);
                         }));
                         dataGridView.BeginInvoke(new Action(() => 
                         { 
@@ -165,10 +164,10 @@ namespace com.solvivo.gui.form
                         break;
                     case STATUS_SKIP:
                         dataGridView.BeginInvoke(new Action(() => dataGridView.Rows.RemoveAt(dataGridView.Rows.Count - 1)));
-                        var row3 = new object[] { resources.GetString("Skipped") + " " + file, DateTime.Now };
+                        var skippedRow = new object[] { resources.GetString("Skipped") + " " + file, DateTime.Now };
                         dataGridView.BeginInvoke(new Action(() =>
                         {
-                            dataGridView.Rows.Add(row3);
+                            dataGridView.Rows.Add(skippedRow);
                     }));
                         dataGridView.BeginInvoke(new Action(() =>
                         {
@@ -177,10 +176,10 @@ namespace com.solvivo.gui.form
                         break;
                     case STATUS_UPDATED:
                         dataGridView.BeginInvoke(new Action(() => dataGridView.Rows.RemoveAt(dataGridView.Rows.Count - 1)));
-                        var row4 = new object[] { resources.GetString("Updated") + " " + file, DateTime.Now };
+                        var updatedRow = new object[] { resources.GetString("Updated") + " " + file, DateTime.Now };
                         dataGridView.BeginInvoke(new Action(() =>
                         {
-                            dataGridView.Rows.Add(row4);
+                            dataGridView.Rows.Add(updatedRow);
                         }));
                         dataGridView.BeginInvoke(new Action(() =>
                         {
@@ -196,8 +195,8 @@ namespace com.solvivo.gui.form
                 switch (status)
                 {
                     case STATUS_ADDING:
-                        object[] row = new object[] { resources.GetString("Adding") + " " + file, DateTime.Now };
-                        dataGridView.Rows.Add(row);
+                        object[] addingRow = new object[] { resources.GetString("Adding") + " " + file, DateTime.Now };
+                        dataGridView.Rows.Add(addingRow);
                         break;
                     case STATUS_ADDED:
                         // The final statuses overwrite the last row instead of adding a new one.
@@ -205,26 +204,26 @@ namespace com.solvivo.gui.form
                         // same file. If the grid is empty, Rows.Count - 1 is -1 and RemoveAt
                         // throws.
                         dataGridView.Rows.RemoveAt(dataGridView.Rows.Count - 1);
-                        object[] row1 = new object[] { resources.GetString("Added") + " " + file, DateTime.Now };
-                        dataGridView.Rows.Add(row1);
+                        object[] addedRow = new object[] { resources.GetString("Added") + " " + file, DateTime.Now };
+                        dataGridView.Rows.Add(addedRow);
                         dataGridView.Rows[dataGridView.Rows.Count - 1].Cells[1].Style.BackColor = Color.GreenYellow;
                         break;
                     case STATUS_ERROR:
                         dataGridView.Rows.RemoveAt(dataGridView.Rows.Count - 1);
-                        object[] row2 = new object[] { resources.GetString("Error") + " " + file, DateTime.Now };
-                        dataGridView.Rows.Add(row2);
+                        object[] errorRow = new object[] { resources.GetString("Error") + " " + file, DateTime.Now };
+                        dataGridView.Rows.Add(errorRow);
                         dataGridView.Rows[dataGridView.Rows.Count - 1].Cells[1].Style.BackColor = Color.Red;
                         break;
                     case STATUS_SKIP:
                         dataGridView.Rows.RemoveAt(dataGridView.Rows.Count - 1);
-                        object[] row3 = new object[] { resources.GetString("Skipped") + " " + file, DateTime.Now };
-                        dataGridView.Rows.Add(row3);
+                        object[] skippedRow = new object[] { resources.GetString("Skipped") + " " + file, DateTime.Now };
+                        dataGridView.Rows.Add(skippedRow);
                         dataGridView.Rows[dataGridView.Rows.Count - 1].Cells[1].Style.BackColor = Color.OrangeRed;
                         break;
                     case STATUS_UPDATED:
                         dataGridView.Rows.RemoveAt(dataGridView.Rows.Count - 1);
-                        object[] row4 = new object[] { resources.GetString("Updated") + " " + file, DateTime.Now };
-                        dataGridView.Rows.Add(row4);
+                        object[] updatedRow = new object[] { resources.GetString("Updated") + " " + file, DateTime.Now };
+                        dataGridView.Rows.Add(updatedRow);
                         dataGridView.Rows[dataGridView.Rows.Count - 1].Cells[1].Style.BackColor = Color.GreenYellow;
                         break;
                 }

@@ -96,8 +96,9 @@ namespace com.solvivo.logic
                         filePaths.RemoveAt(0);
 
                         string signerSubject = null;
-                        // For a local certificate the stored value is the certificate's subject; for
-                        // the smart card path it is replaced by the subject returned from signing.
+                        // For a local certificate the stored value is the certificate's subject;
+                        // for the smart card path it is replaced by the subject returned from
+                        // signing.
                         if (UseLocalCertificate) {
                             signerSubject = com.solvivo.signature.SignHelper.GetCertificateSubject(com.solvivo.signature.LogicalCertificateStore.getCertificateByName(CertificateName));
                         }
@@ -124,19 +125,19 @@ namespace com.solvivo.logic
                             com.solvivo.signature.SignaturePosition signaturePosition = null;
                             if(DSCConfigXML.Instance.ShowDocumentPreview)
                             {				 
-                                com.solvivo.gui.form.SignaturePreviewResult previewResult = com.solvivo.gui.form.SignaturePreviewResult.None;
+                                SignaturePreviewResult previewResult = SignaturePreviewResult.None;
                                 try {
                                     // The preview dialog must be shown on the UI thread; Invoke
                                     // blocks this worker until the dialog closes, so previewResult
                                     // and signaturePosition are set before they are read.
                                     Program.mainForm.Invoke((MethodInvoker)delegate
                                     {
-                                        using (com.solvivo.gui.form.SignaturePreviewForm previewForm = new com.solvivo.gui.form.SignaturePreviewForm(filePath, DSCConfigXML.Instance,
+                                        using (SignaturePreviewForm previewForm = new SignaturePreviewForm(filePath, DSCConfigXML.Instance,
                                                 UseLocalCertificate ? CertificateName : SubjectCN))
                                         {
                                             previewForm.ShowDialog(Program.mainForm);
                                             previewResult = previewForm.PreviewResult;
-                                            if (previewResult == com.solvivo.gui.form.SignaturePreviewResult.Sign)
+                                            if (previewResult == SignaturePreviewResult.Sign)
                                                 signaturePosition = previewForm.SignaturePosition;
                                         }
                                     });
@@ -170,14 +171,14 @@ namespace com.solvivo.logic
 
                                 // CancelBatch stops the whole batch; the current file was already
                                 // removed from the queue and is marked skipped.
-                                if (previewResult == com.solvivo.gui.form.SignaturePreviewResult.CancelBatch) {
+                                if (previewResult == SignaturePreviewResult.CancelBatch) {
                                     log.Info("Signature batch cancelled by user while previewing document {0}", fileName);
                                     Program.mainForm.AddFileToTable(targetPath, MainForm.STATUS_SKIP);
                                     e.Cancel = true;
                                     break;
                                 }
 
-                                if (previewResult == com.solvivo.gui.form.SignaturePreviewResult.SkipDocument) {
+                                if (previewResult == SignaturePreviewResult.SkipDocument) {
                                     log.Info("Signature skipped by user for document {0}", fileName);
                                     Program.mainForm.AddFileToTable(targetPath, MainForm.STATUS_SKIP);
                                     worker.ReportProgress(currentStep * 100 / totalPdfFile);
@@ -186,7 +187,7 @@ namespace com.solvivo.logic
 
                                 // Any result other than Sign, including None when the dialog set
                                 // nothing, skips signing.
-                                if (previewResult != com.solvivo.gui.form.SignaturePreviewResult.Sign) {
+                                if (previewResult != SignaturePreviewResult.Sign) {
                                     // Defensive fallback: never sign from the queue when the preview was not confirmed.
                                     Program.mainForm.AddFileToTable(targetPath, MainForm.STATUS_SKIP);
                                     worker.ReportProgress(currentStep * 100 / totalPdfFile);
@@ -226,8 +227,8 @@ namespace com.solvivo.logic
                                     out certificateSubject,
                                     signaturePosition
                                     );
-                                // The out subject is stored as the value passed to MarkDocumentSigned
-                                // for smart card signatures.
+                                // The out subject is stored as the value passed to
+                                // MarkDocumentSigned for smart card signatures.
                                 signerSubject = certificateSubject;             
                             }
                         }
